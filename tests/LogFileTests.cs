@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using PRIRORA.Severity;
 using Xunit;
 
 namespace PRIRORA.Severity.Tests

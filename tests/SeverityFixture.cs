@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using PRIRORA.CmdInterp;
-using PRIRORA.Severity;
 using PRIRORA.TermMan;
 using PRIRORA.UtilsLib;
 using Xunit;
@@ -15,6 +14,8 @@ namespace PRIRORA.Severity.Tests
   /// </summary>
   public class SeverityFixture : IDisposable
   {
+    private readonly string m_baseDir = Path.Combine(Path.GetTempPath(), "severity-tests-" + Guid.NewGuid());
+
     public SeverityFixture()
     {
       Console.SetOut(MultiWriter);
@@ -27,7 +28,6 @@ namespace PRIRORA.Severity.Tests
       SeveritySetter.Instance.LateInit(MultiWriter);
     }
 
-    private readonly string m_baseDir = Path.Combine(Path.GetTempPath(), "severity-tests-" + Guid.NewGuid());
     public string CurrentDir => Path.Combine(m_baseDir, "current");
     public MultiWriter MultiWriter { get; } = new MultiWriter();
     public StringWriter Captured { get; } = new StringWriter();

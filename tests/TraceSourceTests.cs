@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Linq;
-using PRIRORA.Severity;
 using Xunit;
 
 namespace PRIRORA.Severity.Tests

@@ -13,6 +13,7 @@ namespace PRIRORA.UtilsLib
   public class FileSizeMonitor
   {
     private readonly Dictionary<string, (long MaxBytes, EventHandler Callback)> m_files = new Dictionary<string, (long MaxBytes, EventHandler Callback)>();
+    // Held so that the timer is not collected.
     private readonly Timer m_timer;
 
     public FileSizeMonitor()
