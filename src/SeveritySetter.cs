@@ -96,6 +96,7 @@ namespace PRIRORA.Severity
 
     private void BeginNewLogFile()
     {
+      SeverityFileTraceListener newListener = null;
       try
       {
         SeverityFileTraceListener oldListener = null;
@@ -105,7 +106,7 @@ namespace PRIRORA.Severity
         lock (m_fileListenerLock)
         {
           oldListener = m_fileListener;
-          SeverityFileTraceListener newListener = CreateFileListenerAndMonitor(true);
+          newListener = CreateFileListenerAndMonitor(true);
 
           // The new file records where its logging came from before the writer swap, and the old
           // file records where it went after. That keeps both messages out of the shared
@@ -114,12 +115,14 @@ namespace PRIRORA.Severity
 
           // The swap happens under m_fileListenerLock, so output routed through the multi-writer
           // never goes to a closed writer. This step needs LateInit to have set m_multiWriter
-          // first. Otherwise the call throws, and the catch below only traces the error.
+          // first. Otherwise the call throws, and the catch below traces the error and closes the
+          // new file.
           m_multiWriter.ReplaceWriter(oldListener.Writer, newListener.Writer);
 
           oldListener.WriteLine($"Transferring logging to file '{newListener.FilePath}'");
 
           m_fileListener = newListener;
+          newListener = null;
         }
 
         // The old listener is closed and announced for archiving outside the lock. Flushing and
@@ -140,6 +143,9 @@ namespace PRIRORA.Severity
         // A rollover failure is traced and not rethrown. This method also runs from the file-size
         // monitor callback, where an exception would not reach an operator.
         m_ownTrace.TraceEvent(TraceEventType.Error, 0, "BeginNewLogFile failed with: {0}", ex);
+
+        // A new file that never took over the output is no longer monitored, and is closed.
+        UnmonitorAndCloseFileListener(newListener);
       }
     }
 
@@ -709,8 +715,11 @@ namespace PRIRORA.Severity
       args.GetValueForArgument(TraceNameArgument, out string traceName);
       bool matchWholeWord = args.ArgumentIsPresent(MatchWholeWordArgument);
 
-      // Unlike the other commands, this lookup is done without m_addLock.
-      KeyValuePair<string, TraceSource> kvp = m_traces.FirstOrDefault(pair => pair.Key.ToLower(CultureInfo.CurrentCulture).Equals(traceName.ToLower(CultureInfo.CurrentCulture), StringComparison.Ordinal));
+      KeyValuePair<string, TraceSource> kvp;
+      lock (m_addLock)
+      {
+        kvp = m_traces.FirstOrDefault(pair => pair.Key.ToLower(CultureInfo.CurrentCulture).Equals(traceName.ToLower(CultureInfo.CurrentCulture), StringComparison.Ordinal));
+      }
 
       if (kvp.Value == null)
       {

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace PRIRORA.Severity.Tests
@@ -59,6 +60,23 @@ namespace PRIRORA.Severity.Tests
 
       Assert.Equal("Trace source SeveritySetter is not filterable. Use FilterableSeverityTraceSource instead.\n", m_fixture.Run("TRACE SETF SeveritySetter x"));
       Assert.Equal("Failed to find trace source: nosuchtrace\n", m_fixture.Run("TRACE SETF nosuchtrace x"));
+    }
+
+    [Fact]
+    public void SetFiltersFindsTracesWhileAnotherThreadAddsThem()
+    {
+      Thread adder = new Thread(() =>
+      {
+        for (int i = 0; i < 20000; i++)
+        {
+          SeveritySetter.Instance.Remove(new SeverityTraceSource("FilterRace"));
+        }
+      });
+      adder.Start();
+      while (adder.IsAlive)
+      {
+        Assert.Equal("Failed to find trace source: nosuchtrace\n", m_fixture.Run("TRACE SETF nosuchtrace x"));
+      }
     }
   }
 }
