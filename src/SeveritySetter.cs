@@ -252,7 +252,7 @@ namespace PRIRORA.Severity
 
           // This runs after the listeners are attached, so any level stored earlier by SET or
           // SETName overrides the trace's own switch level.
-          SetSourceLevelBasedOnTerminalCommads(trace);
+          SetSourceLevelBasedOnTerminalCommands(trace);
         }
       }
       catch (Exception exception)
@@ -515,7 +515,7 @@ namespace PRIRORA.Severity
             lock (m_setInfo)
             {
               // An unknown name is remembered by its lower-cased form.
-              // SetSourceLevelBasedOnTerminalCommads applies it when a trace with that exact name
+              // SetSourceLevelBasedOnTerminalCommands applies it when a trace with that exact name
               // is added later.
               m_setInfo[traceName] = newSourceLevel;
             }
@@ -562,7 +562,7 @@ namespace PRIRORA.Severity
       }
     }
 
-    private void SetSourceLevelBasedOnTerminalCommads(TraceSource trace)
+    private void SetSourceLevelBasedOnTerminalCommands(TraceSource trace)
     {
       lock (m_setNameInfo)
       {
@@ -606,16 +606,16 @@ namespace PRIRORA.Severity
 
       lock (m_addLock)
       {
-        foreach (var kvp in m_traces.Values)
+        foreach (TraceSource trace in m_traces.Values)
         {
-          if (addConsoleListener && !kvp.Listeners.Contains(ConsoleListener))
+          if (addConsoleListener && !trace.Listeners.Contains(ConsoleListener))
           {
-            kvp.Listeners.Add(ConsoleListener);
+            trace.Listeners.Add(ConsoleListener);
           }
 
           // Only currently registered traces change. Unlike SET and SETName, nothing is stored for
           // traces added later.
-          kvp.Switch.Level = newSourceLevel;
+          trace.Switch.Level = newSourceLevel;
         }
       }
 
