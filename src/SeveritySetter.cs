@@ -129,10 +129,9 @@ namespace PRIRORA.Severity
         // closing a file can be slow, and the new listener already takes the output.
         if (oldListener != null)
         {
-          // The path is copied before the close, and the event fires only after the file is
-          // closed. Handlers that move or compress the file therefore never meet a file that is
-          // still open.
-          string oldFilePath = String.Copy(oldListener.FilePath);
+          // The event fires only after the file is closed. Handlers that move or compress the
+          // file therefore never meet a file that is still open.
+          string oldFilePath = oldListener.FilePath;
           UnmonitorAndCloseFileListener(oldListener);
 
           OnFileAvailableForArchiving(oldFilePath);
